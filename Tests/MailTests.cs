@@ -1,0 +1,82 @@
+extern alias service;
+extern alias tray;
+using System;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Windows.Forms;
+using Xunit;
+using cryptography = service::MD5_Cryptography.cryptography;
+
+public class MailTests
+{
+    [Fact] // job 7
+    public void StoredPasswordDecryptsToTheText()
+    {
+        string stored = cryptography.Encrypt("Pässword 7");
+        Assert.NotEqual("Pässword 7", stored);
+        Assert.Equal("Pässword 7", cryptography.Decrypt(stored));
+        Assert.Contains("<Password>" + cryptography.Encrypt("Mon1tor-Pass") + "</Password>", File.ReadAllText(Path.Combine(Env.Root, "Config", "UserCred.xml")));
+    }
+
+    [Fact] // job 3
+    public void AlertMailArrivesOverStartTlsAtBothAddresses()
+    {
+        string subject = "Alert " + Guid.NewGuid();
+        long mark = Env.LogMark();
+        new service::SendMailUsingGmail.Form1().SendMail(subject, "Service Status:     DOWN");
+        string mail = Env.WaitForMail(subject);
+        Assert.Contains("X-RcptTo: admin1@example.com, admin2@example.com", mail);
+        Assert.Contains("Service Status:     DOWN\r\nDate/Time     :", mail);
+        Assert.Contains("Message Sent : [Sender Name] : monitor@0.0", Env.LogSince(mark, subject));
+    }
+
+    [Fact]
+    public void RefusedPasswordIsLoggedAndDoesNotThrow()
+    {
+        string file = Path.Combine(Env.Root, "Config", "UserCred.xml"), shipped = File.ReadAllText(file);
+        try
+        {
+            File.WriteAllText(file, shipped.Replace(cryptography.Encrypt("Mon1tor-Pass"), cryptography.Encrypt("wrong")));
+            string subject = "Refused " + Guid.NewGuid();
+            long mark = Env.LogMark();
+            new service::SendMailUsingGmail.Form1().SendMail(subject, "body");
+            Assert.Contains("ERROR SendMailUsingGmail.Form1 - [Line # 130 Service Mail Form] [" + subject + "] System.Net.Mail.SmtpException", Env.LogSince(mark, subject));
+            Assert.Null(Env.WaitForMail(subject, 1));
+        }
+        finally { File.WriteAllText(file, shipped); }
+    }
+
+    static Form WaitForForm(Func<Form, bool> which)
+    {
+        for (int i = 0; i < 60; i++, Thread.Sleep(250))
+        {
+            var form = Application.OpenForms.Cast<Form>().FirstOrDefault(which);
+            if (form != null) return form;
+        }
+        return null;
+    }
+
+    [Fact] // job 8
+    public void TrayMailWithNotifyTellsSuccessInABox()
+    {
+        string subject = "Tray notify " + Guid.NewGuid();
+        new tray::SendMailUsingGmail.Form1().SendMail(subject, "body", true);
+        Form box = WaitForForm(f => f.Text == "Connection Successful");
+        Assert.NotNull(box);
+        box.Invoke(new MethodInvoker(box.Close));
+        Assert.NotNull(Env.WaitForMail(subject));
+    }
+
+    [Fact] // job 9
+    public void TrayMailWithoutNotifyShowsPopupAndLogsSent()
+    {
+        string subject = "Tray popup " + Guid.NewGuid();
+        long mark = Env.LogMark();
+        new tray::SendMailUsingGmail.Form1().SendMail(subject, "body", false);
+        Assert.NotNull(WaitForForm(f => f is tray::SystemTrayExample.MessageBox));
+        Assert.NotNull(Env.WaitForMail(subject));
+        Assert.Contains("[Line # 138 SystemTray Mail Form] Message Sent", Env.LogSince(mark, subject));
+        Assert.Empty(Application.OpenForms.Cast<Form>().OfType<tray::SystemTrayExample.MessageBox>());
+    }
+}
