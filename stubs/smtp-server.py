@@ -1,14 +1,16 @@
-#!/usr/bin/python3 -W ignore
+#!/usr/bin/python3
 # Stand-in for the mail provider's SMTP server (Debian's python3-aiosmtpd).
 # Usage: smtp-server.py MAILDIR USER PASSWORD
 # Listens on 127.0.0.1:25, offers STARTTLS with a certificate for 127.0.0.1 that Mono is made to
 # trust (made once, kept in ~/.cache/smtp-stand-in), accepts AUTH only for USER/PASSWORD (535 otherwise) and stores each message in MAILDIR.
-import os, ssl, subprocess, sys, time
+import os, ssl, subprocess, sys, time, warnings
 from aiosmtpd.controller import Controller
 from aiosmtpd.handlers import Mailbox
 from aiosmtpd.smtp import AuthResult, LoginPassword
 
+warnings.simplefilter("ignore")
 maildir, user, password = sys.argv[1:4]
+os.makedirs(os.path.dirname(os.path.abspath(maildir)), exist_ok=True)
 certdir = os.path.expanduser("~/.cache/smtp-stand-in")
 cert, key = os.path.join(certdir, "cert.pem"), os.path.join(certdir, "key.pem")
 if not os.path.exists(cert):
