@@ -27,11 +27,11 @@ public class ServiceTests
         Thread.Sleep(1000);
     }
 
-    // Changes the stand-in's file and waits a poll interval (3 s).
+    // Changes the stand-in's file and waits past its poll interval (3 s).
     static void Change(params string[] services)
     {
         Env.Services(services);
-        Thread.Sleep(3500);
+        Thread.Sleep(4500);
     }
 
     [Fact] // job 1
