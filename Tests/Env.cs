@@ -14,6 +14,7 @@ static class Env
     public static readonly string Root = Directory.GetParent(AppDomain.CurrentDomain.BaseDirectory.TrimEnd('/')).FullName;
     public static readonly string WmiDir = Path.Combine(Root, "wmi-test");
     static readonly string LogFile = Path.Combine(Root, "Service Notifier", "ITAMonitor.log");
+    static readonly string NewMail = Path.Combine(Root, "Maildir", "new");
 
     static Env()
     {
@@ -39,11 +40,11 @@ static class Env
 
     public static void ClearMail()
     {
-        foreach (var f in Directory.GetFiles(Path.Combine(Root, "Maildir", "new"))) File.Delete(f);
+        foreach (var f in Directory.GetFiles(NewMail)) File.Delete(f);
     }
 
     public static string[] Mails() =>
-        Directory.GetFiles(Path.Combine(Root, "Maildir", "new")).Select(File.ReadAllText).ToArray();
+        Directory.GetFiles(NewMail).Select(File.ReadAllText).ToArray();
 
     // The stored mail with this subject, with its body decoded; null if none came in the given seconds.
     public static string WaitForMail(string subject, int seconds = 15)
