@@ -57,15 +57,20 @@ public class MailTests
         return null;
     }
 
-    [Fact] // job 8
-    public void TrayMailWithNotifyTellsSuccessInABox()
+    [Fact] // job 8, twice through one Form1, on a thread of its own as a failure box is modal
+    public void TrayMailWithNotifyTellsSuccessInABoxEachTime()
     {
-        string subject = "Tray notify " + Guid.NewGuid();
-        new tray::SendMailUsingGmail.Form1().SendMail(subject, "body", true);
-        Form box = WaitForForm(f => f.Text == "Connection Successful");
-        Assert.NotNull(box);
-        box.Invoke(new MethodInvoker(box.Close));
-        Assert.NotNull(Env.WaitForMail(subject));
+        var form1 = new tray::SendMailUsingGmail.Form1();
+        for (int i = 0; i < 2; i++)
+        {
+            string subject = "Tray notify " + Guid.NewGuid();
+            new Thread(() => form1.SendMail(subject, "body", true)).Start();
+            Form box = WaitForForm(f => f.Text.StartsWith("Connection"));
+            Assert.NotNull(box);
+            box.Invoke(new MethodInvoker(box.Close));
+            Assert.Equal("Connection Successful", box.Text);
+            Assert.NotNull(Env.WaitForMail(subject));
+        }
     }
 
     [Fact] // job 9

@@ -2,7 +2,7 @@
 # Stand-in for the mail provider's SMTP server (Debian's python3-aiosmtpd).
 # Usage: smtp-server.py MAILDIR USER PASSWORD
 # Listens on 127.0.0.1:25, offers STARTTLS with a certificate for 127.0.0.1 that Mono is made to
-# trust (made once, kept in ~/.cache/smtp-stand-in), accepts AUTH only for USER/PASSWORD (535 otherwise) and stores each message in MAILDIR.
+# trust (made once, kept in ~/.cache/smtp-stand-in), accepts AUTH only after STARTTLS and only for USER/PASSWORD (535 otherwise) and stores each message in MAILDIR.
 import os, ssl, subprocess, sys, time, warnings
 from aiosmtpd.controller import Controller
 from aiosmtpd.handlers import Mailbox
@@ -32,7 +32,7 @@ def authenticator(server, session, envelope, mechanism, auth_data):
 
 
 controller = Controller(Mailbox(maildir), hostname="127.0.0.1", port=25, tls_context=context,
-                        authenticator=authenticator, auth_required=True, auth_require_tls=False)
+                        authenticator=authenticator, auth_required=True)
 controller.start()
 print("SMTP stand-in on 127.0.0.1:25, mail to", maildir, flush=True)
 try:

@@ -57,7 +57,7 @@ namespace SendMailUsingGmail
                     message.To.Add(s);
                 }
 
-                UserName = UserName + "@" + smtpServer.Split('.')[1] + "." + smtpServer.Split('.')[2];
+                UserName = (dr["UserName"] as string) + "@" + smtpServer.Split('.')[1] + "." + smtpServer.Split('.')[2];
                 message.From = new MailAddress(UserName, "ITA Monitor", System.Text.Encoding.UTF8);
 
                 message.Subject = _Subject;
@@ -71,7 +71,7 @@ namespace SendMailUsingGmail
                 client.Credentials = new NetworkCredential(UserName, PassWr);
                 client.Port = 25;
                 client.Host = smtpServer;
-                client.EnableSsl = false;
+                client.EnableSsl = true;
 
                 // wire up the event for when the Async send is completed
                 client.SendCompleted += new SendCompletedEventHandler(client_SendCompleted);
@@ -153,6 +153,8 @@ namespace SendMailUsingGmail
                     
                 }
                 mailSent = true;
+                message.Dispose();
+                ((SmtpClient)sender).Dispose();
             }
         }
         

@@ -98,6 +98,10 @@ namespace EventWatcher1
                                         stateService = "UP";
                                     }
                                 }
+                                else
+                                {
+                                    stateService = state;
+                                }
                                 
                                 SvcName = ((ManagementBaseObject)e["TargetInstance"])["DisplayName"] as string;
                                 SysName = ((ManagementBaseObject)e["TargetInstance"])["SystemName"] as string;
@@ -178,6 +182,7 @@ namespace EventWatcher1
             }
             catch (Exception ex)
             {
+                watcher.Stop();
                 log.Info("[Line # 160 EventWatch]" + ex.Message + "\r\n");
             }
 
@@ -208,6 +213,7 @@ namespace EventWatcher1
                 ds1.Tables.Add(dt1);
 
                 ds1.ReadXml(SendMailUsingGmail.Form1.configDir + "//" + "SelectedServices.xml");
+                Array.Clear(CheckName, 0, CheckName.Length);
 
                 foreach (DataRow dr1 in ds1.Tables[0].Rows)
                 {

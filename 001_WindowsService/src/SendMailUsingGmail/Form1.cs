@@ -55,7 +55,7 @@ namespace SendMailUsingGmail
                 foreach (string add in To)
                     mail.To.Add(add);
 
-                UserName = UserName + "@" + smtpServer.Split('.')[1] + "." + smtpServer.Split('.')[2];
+                UserName = (dr["UserName"] as string) + "@" + smtpServer.Split('.')[1] + "." + smtpServer.Split('.')[2];
                 mail.From = new System.Net.Mail.MailAddress(UserName, "ITA Monitor", System.Text.Encoding.UTF8);
 
                 mail.Subject = _Subject;
@@ -122,6 +122,8 @@ namespace SendMailUsingGmail
             }
 
             mailSent = true;
+            mail.Dispose();
+            ((SmtpClient)sender).Dispose();
         }
 
         /// <summary>

@@ -32,7 +32,7 @@ namespace WindowsService
         public WindowsService()
         {
             
-            ServiceName = "ITA Monitor Service";
+            ServiceName = "ITA Monitor";
             EventLog.Log = "Application";
 
             this.CanHandlePowerEvent = true;
