@@ -20,7 +20,7 @@ static class Env
     {
         Directory.CreateDirectory(WmiDir);
         Environment.SetEnvironmentVariable("WMI_DIR", WmiDir);
-        service::WindowsService.WindowsService.ConfigPath = Root;
+        service::WindowsService.WindowsService.InstallPath = Root;
     }
 
     public static long LogMark() => File.Exists(LogFile) ? new FileInfo(LogFile).Length : 0;

@@ -38,11 +38,11 @@ public class ServiceTests
     public void StartFindsInstallFolderAndLogsIt()
     {
         long mark = Env.LogMark();
-        WindowsService.ConfigPath = "";
+        WindowsService.InstallPath = "";
         try
         {
             Start(Spooler, "Running");
-            Assert.Equal(Env.Root, WindowsService.ConfigPath);
+            Assert.Equal(Env.Root, WindowsService.InstallPath);
             Assert.Contains("ITA Monitor Starts......", Env.LogSince(mark, "Starts"));
         }
         finally { Host("OnStop"); }

@@ -37,12 +37,12 @@ namespace EventWatcher1
         
         int i = 0;
 
-        public EventWatch(string ClassName1)
+        public EventWatch(string className)
         {
-            this.className = ClassName1;
+            this.className = className;
             declareStructForSer();
 
-            FileInfo fileInfo = new FileInfo(WindowsService.WindowsService.ConfigPath + "\\Service Notifier\\" + "proxy.exe.config");
+            FileInfo fileInfo = new FileInfo(WindowsService.WindowsService.InstallPath + "\\Service Notifier\\" + "proxy.exe.config");
             log4net.Config.DOMConfigurator.Configure(fileInfo);
 
             

@@ -14,7 +14,7 @@ namespace SendMailUsingGmail
 
         private static bool check = false;
         
-        public static string configDir = WindowsService.WindowsService.ConfigPath + @"\Config";
+        public static string configDir = WindowsService.WindowsService.InstallPath + @"\Config";
         
         private static string Receipient_Add = "";
         private static string smtpServer = "";
@@ -28,7 +28,7 @@ namespace SendMailUsingGmail
 
         public Form1()
         {
-            FileInfo fileInfo = new FileInfo(WindowsService.WindowsService.ConfigPath + "\\Service Notifier\\" + "proxy.exe.config");
+            FileInfo fileInfo = new FileInfo(WindowsService.WindowsService.InstallPath + "\\Service Notifier\\" + "proxy.exe.config");
             log4net.Config.DOMConfigurator.Configure(fileInfo);
 
             declareStruct();

@@ -15,8 +15,8 @@ namespace WindowsService
     {
         private static ILog log = LogManager.GetLogger(typeof(WindowsService));
 
-        public static string ConfigPath = "";
-        public static string Config1 = "";
+        public static string InstallPath = "";
+        public static string ProgramPath = "";
 
         #region Monitor
 
@@ -51,30 +51,30 @@ namespace WindowsService
 
         }
 
-        private void _PATH()
+        private void FindInstallPath()
         {
-            ManagementObjectSearcher ss;
-            ManagementObjectCollection ss1 = null;
+            ManagementObjectSearcher searcher;
+            ManagementObjectCollection services = null;
 
-            ManagementScope ms1 = new ManagementScope();
-            ObjectQuery oq1 = new ObjectQuery("select *  from Win32_Service Where DisplayName='ITA Monitor'");
+            ManagementScope scope = new ManagementScope();
+            ObjectQuery serviceQuery = new ObjectQuery("select *  from Win32_Service Where DisplayName='ITA Monitor'");
 
-            ss = new ManagementObjectSearcher(ms1, oq1);
+            searcher = new ManagementObjectSearcher(scope, serviceQuery);
 
-            ss1 = ss.Get();
+            services = searcher.Get();
 
             try
             {
-                foreach (ManagementObject ss2 in ss1)
+                foreach (ManagementObject service in services)
                 {
-                    String path = ss2["PathName"] as string;
-                    DirectoryInfo d1 = new DirectoryInfo(path.Split('"')[1]);
+                    String path = service["PathName"] as string;
+                    DirectoryInfo exe = new DirectoryInfo(path.Split('"')[1]);
                     
                     // Actual Path Where Product is Installed.
-                    ConfigPath = d1.Parent.Parent.FullName;
+                    InstallPath = exe.Parent.Parent.FullName;
 
                     // Path to read (extract) xml file (webserver) from Service form.
-                    Config1 = d1.Parent.FullName;
+                    ProgramPath = exe.Parent.FullName;
                     
                 }
             }
@@ -93,9 +93,9 @@ namespace WindowsService
         {
             try
             {
-                _PATH();
+                FindInstallPath();
 
-                FileInfo fileInfo = new FileInfo(Config1 + "\\" + "proxy.exe.config");
+                FileInfo fileInfo = new FileInfo(ProgramPath + "\\" + "proxy.exe.config");
                 log4net.Config.DOMConfigurator.Configure(fileInfo);
                 
                 base.OnStart(args);
