@@ -87,9 +87,9 @@ namespace EventWatcher1
 
                             if (TrueServiceName == true)
                             {
-                                if (((ManagementBaseObject)e["TargetInstance"])["State"] as string == "Stopped" || ((ManagementBaseObject)e["TargetInstance"])["State"] as string == "Running")
+                                if (state == "Stopped" || state == "Running")
                                 {
-                                    if (((ManagementBaseObject)e["TargetInstance"])["State"] as string == "Stopped")
+                                    if (state == "Stopped")
                                     {
                                         stateService = "DOWN";
                                     }
