@@ -39,7 +39,7 @@ namespace SendMailUsingGmail
         }
         public void SendMail(string _Subject, string _Message, bool isNotify)   
         {
-            string[] timetsamp = System.DateTime.Now.GetDateTimeFormats();
+            string[] timestamps = System.DateTime.Now.GetDateTimeFormats();
             lock (new object()) {
 
                 isNotifi = isNotify;
@@ -62,7 +62,7 @@ namespace SendMailUsingGmail
 
                 message.Subject = _Subject;
                 message.SubjectEncoding = System.Text.Encoding.UTF8;
-                message.Body = _Message + "\r\nDate/Time      " + System.DateTime.Now.ToShortTimeString() + " " + timetsamp[7];
+                message.Body = _Message + "\r\nDate/Time      " + System.DateTime.Now.ToShortTimeString() + " " + timestamps[7];
                 message.BodyEncoding = System.Text.Encoding.UTF8;
                 message.IsBodyHtml = false;
                 message.Priority = MailPriority.High;
