@@ -10,7 +10,7 @@ using cryptography = service::MD5_Cryptography.cryptography;
 
 public class MailTests
 {
-    [Fact] // job 7
+    [Fact]
     public void StoredPasswordDecryptsToTheText()
     {
         string stored = cryptography.Encrypt("Pässword 7");
@@ -19,7 +19,7 @@ public class MailTests
         Assert.Contains("<Password>" + cryptography.Encrypt("Mon1tor-Pass") + "</Password>", File.ReadAllText(Path.Combine(Env.Root, "Config", "UserCred.xml")));
     }
 
-    [Fact] // job 3
+    [Fact]
     public void AlertMailArrivesOverStartTlsAtBothAddresses()
     {
         string subject = "Alert " + Guid.NewGuid();
@@ -57,7 +57,7 @@ public class MailTests
         return null;
     }
 
-    [Fact] // job 8, twice through one Form1, on a thread of its own as a failure box is modal
+    [Fact] // twice through one Form1, on a thread of its own as a failure box is modal
     public void TrayMailWithNotifyTellsSuccessInABoxEachTime()
     {
         var form1 = new tray::SendMailUsingGmail.Form1();
@@ -73,7 +73,7 @@ public class MailTests
         }
     }
 
-    [Fact] // job 9
+    [Fact]
     public void TrayMailWithoutNotifyShowsPopupAndLogsSent()
     {
         string subject = "Tray popup " + Guid.NewGuid();

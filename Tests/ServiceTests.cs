@@ -34,7 +34,7 @@ public class ServiceTests
         Thread.Sleep(4500);
     }
 
-    [Fact] // job 1
+    [Fact]
     public void StartFindsInstallFolderAndLogsIt()
     {
         long mark = Env.LogMark();
@@ -48,7 +48,7 @@ public class ServiceTests
         finally { Host("OnStop"); }
     }
 
-    [Fact] // job 2
+    [Fact]
     public void SelectedServiceGoingStoppedSendsDownAlert()
     {
         Start(Spooler, "Running");
@@ -60,7 +60,7 @@ public class ServiceTests
         finally { Host("OnStop"); }
     }
 
-    [Fact] // job 4
+    [Fact]
     public void PauseStopsAlertsContinueBringsThemBackStopEndsThem()
     {
         long mark = Env.LogMark();
@@ -78,7 +78,7 @@ public class ServiceTests
         Assert.Contains("ITA Monitor Stops......", Env.LogSince(mark, "Stops"));
     }
 
-    [Fact] // job 5
+    [Fact]
     public void HostEventsAreLogged()
     {
         long mark = Env.LogMark();
@@ -93,7 +93,7 @@ public class ServiceTests
         Assert.Contains("ITA Monitor ......0  Session ID : 0", log);
     }
 
-    [Fact] // job 6
+    [Fact]
     public void InstallerInstallsAutomaticLocalSystemService()
     {
         Installer installer = new service::WindowsService.WindowsServiceInstaller();
