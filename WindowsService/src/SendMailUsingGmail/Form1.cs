@@ -41,7 +41,7 @@ namespace SendMailUsingGmail
         /// <param name="_Message"> Message body of the email.</param>
         public void SendMail(string _Subject, string _Message)
         {
-            string[] st = DateTime.Now.GetDateTimeFormats();
+            string[] timestamps = DateTime.Now.GetDateTimeFormats();
 
             try
             {
@@ -60,7 +60,7 @@ namespace SendMailUsingGmail
 
                 mail.Subject = _Subject;
                 mail.SubjectEncoding = System.Text.Encoding.UTF8;
-                mail.Body = _Message + "\r\nDate/Time     :     " + DateTime.Now.ToShortTimeString() + " " + st[7] ;
+                mail.Body = _Message + "\r\nDate/Time     :     " + DateTime.Now.ToShortTimeString() + " " + timestamps[7] ;
                 mail.BodyEncoding = System.Text.Encoding.UTF8;
                 mail.IsBodyHtml = false;
                 mail.Priority = MailPriority.High;
